@@ -40,7 +40,6 @@ namespace USBFM
 		
 		public static void InitEchoService(string captureDescriptor)
 		{
-			IsReady = true;
 			// BitsPerSample takes NUM_BUFFERS, so samples are 16-bit: BlockAlign is 2*2 = 4 bytes
 			// and AverageBytesPerSecond is 96000*4 = 384000.
 			var format = new WaveFormat { SamplesPerSecond = 96000, BitsPerSample = NUM_BUFFERS, Channels = 2, FormatTag = WaveFormatTag.Pcm };
@@ -113,6 +112,7 @@ namespace USBFM
 			                              	}
 			                              	_dwCapBuffer.Stop();
 			                              });
+			IsReady = true;
 			_dwCaptureThread.Start();
 		}
 

@@ -24,6 +24,8 @@ namespace USBFM
                 random.NextBytes(radio);
                 File.WriteAllBytes(Path.Combine(folder, name + ".raw"), radio);
             }
+            Assert.ThrowsAny<Exception>(() => DirectSoundMethods.InitEchoService("no such radio"));
+            Assert.False(DirectSoundMethods.IsReady);
             DirectSoundMethods.InitEchoService("fm RADIO");
             DirectSoundMethods.Volume = -2000;
             Assert.Equal(-2000, DirectSoundMethods.Volume);
