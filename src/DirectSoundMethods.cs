@@ -40,9 +40,9 @@ namespace USBFM
 		
 		public static void InitEchoService(string captureDescriptor)
 		{
-			// BitsPerSample takes NUM_BUFFERS, so samples are 16-bit: BlockAlign is 2*2 = 4 bytes
-			// and AverageBytesPerSecond is 96000*4 = 384000.
-			var format = new WaveFormat { SamplesPerSecond = 96000, BitsPerSample = NUM_BUFFERS, Channels = 2, FormatTag = WaveFormatTag.Pcm };
+			// Samples are 16-bit: BlockAlign is 2*2 = 4 bytes and AverageBytesPerSecond is
+			// 96000*4 = 384000.
+			var format = new WaveFormat { SamplesPerSecond = 96000, BitsPerSample = 16, Channels = 2, FormatTag = WaveFormatTag.Pcm };
 			var waveFormat = format;
 			waveFormat.BlockAlign = (short) (waveFormat.Channels*(waveFormat.BitsPerSample/8));
 			waveFormat.AverageBytesPerSecond = waveFormat.SamplesPerSecond*waveFormat.BlockAlign;
