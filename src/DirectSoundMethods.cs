@@ -42,8 +42,7 @@ namespace USBFM
 		{
 			// Samples are 16-bit: BlockAlign is 2*2 = 4 bytes and AverageBytesPerSecond is
 			// 96000*4 = 384000.
-			var format = new WaveFormat { SamplesPerSecond = 96000, BitsPerSample = 16, Channels = 2, FormatTag = WaveFormatTag.Pcm };
-			var waveFormat = format;
+			var waveFormat = new WaveFormat { SamplesPerSecond = 96000, BitsPerSample = 16, Channels = 2, FormatTag = WaveFormatTag.Pcm };
 			waveFormat.BlockAlign = (short) (waveFormat.Channels*(waveFormat.BitsPerSample/8));
 			waveFormat.AverageBytesPerSecond = waveFormat.SamplesPerSecond*waveFormat.BlockAlign;
 			// One eighth of a second, floored at 4096 bytes: 384000/8 = 48000 bytes.
@@ -68,8 +67,7 @@ namespace USBFM
 				}
 			}
 			var captureDescription = new CaptureBufferDescription {Format = waveFormat, BufferBytes = _dwCaptureBufferSize};
-			var bufferDescription = captureDescription;
-			_dwCapBuffer = new CaptureBuffer(bufferDescription, capture);
+			_dwCapBuffer = new CaptureBuffer(captureDescription, capture);
 			var device = new Device();
 			device.SetCooperativeLevel(Native.GetDesktopWindow(), CooperativeLevel.Priority);
 			var bufferDescription1 = new BufferDescription {BufferBytes = _dwOutputBufferSize, Format = waveFormat, DeferLocation = true, GlobalFocus = true, ControlVolume = true};
