@@ -70,23 +70,23 @@ namespace USBFM
 			_dwCapBuffer = new CaptureBuffer(captureDescription, capture);
 			var device = new Device();
 			device.SetCooperativeLevel(Native.GetDesktopWindow(), CooperativeLevel.Priority);
-			var bufferDescription1 = new BufferDescription {BufferBytes = _dwOutputBufferSize, Format = waveFormat, DeferLocation = true, GlobalFocus = true, ControlVolume = true};
-			_dwDevBuffer = new SecondaryBuffer(bufferDescription1, device);
+			var bufferDescription = new BufferDescription {BufferBytes = _dwOutputBufferSize, Format = waveFormat, DeferLocation = true, GlobalFocus = true, ControlVolume = true};
+			_dwDevBuffer = new SecondaryBuffer(bufferDescription, device);
 			var autoResetEvent = new AutoResetEvent(false);
 			var notify = new Notify(_dwCapBuffer);
 			// The two notifications fire at the last byte of each half, 383999 and 767999. Each
 			// one signals that one output-sized half is full.
-			var bufferPositionNotify = new BufferPositionNotify
+			var firstHalfNotify = new BufferPositionNotify
 			                           	{
 			                           		Offset = _dwCapBuffer.Caps.BufferBytes/2 - 1,
 			                           		EventNotifyHandle = autoResetEvent.SafeWaitHandle.DangerousGetHandle()
 			                           	};
-			var bufferPositionNotify1 = new BufferPositionNotify
+			var secondHalfNotify = new BufferPositionNotify
 			                            	{
 			                            		Offset = _dwCapBuffer.Caps.BufferBytes - 1,
 			                            		EventNotifyHandle = autoResetEvent.SafeWaitHandle.DangerousGetHandle()
 			                            	};
-			notify.SetNotificationPositions(new[] {bufferPositionNotify, bufferPositionNotify1});
+			notify.SetNotificationPositions(new[] {firstHalfNotify, secondHalfNotify});
 			// The read offset alternates between 0 and 384000. The lambda captures it, so it
 			// persists across loop passes.
 			var offset = 0;
